@@ -5,6 +5,8 @@ using System.Reflection;
 using NPOI.POIFS.FileSystem;
 using System.Configuration;
 
+[assembly: log4net.Config.XmlConfigurator]
+
 /// <summary>
 /// Excelテーブル定義書からSQLを生成するプログラム
 /// </summary>
@@ -86,7 +88,7 @@ public class Excel2DBScriptGen
         {
             // Without an explicit folder, output goes to a "create" folder next to the workbook,
             // and each sheet overwrites <sheet name>.sql there.
-            outputDir = Path.GetDirectoryName(pFilename) + Path.DirectorySeparatorChar + "create";
+            outputDir = Path.Combine(Path.GetDirectoryName(pFilename) ?? string.Empty, "create");
         }
 
         // Settings are re-read for every workbook and replace the built-in defaults. A key missing
