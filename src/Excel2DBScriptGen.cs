@@ -115,16 +115,16 @@ public class Excel2DBScriptGen
             var sheetName = sheet.SheetName;
 
             // 除外シートのチェック
-            var exeption = false;
+            var isExcluded = false;
             foreach (var exc in exclusiveSheets)
             {
                 if (sheetName.Equals(exc))
                 {
-                    exeption = true;
+                    isExcluded = true;
                 }
 
             }
-            if(!exeption)
+            if(!isExcluded)
             {
                 var script = CreateSQLBySheet(sheet, true);
                 var output = Path.Combine(outputDir, sheetName + ".sql");
@@ -147,13 +147,13 @@ public class Excel2DBScriptGen
         }
         foreach(var fname in Directory.GetFiles(pFolder))
         {
-            var extention = Path.GetExtension(fname);
+            var extension = Path.GetExtension(fname);
             // Names starting with "~$" are lock files that Excel creates for open workbooks, so
             // they are skipped even when they end in .xlsx.
             if (Path.GetFileName(fname).StartsWith("~$"))
             {
                 // 対象外
-            }else if (extention.Equals(".xlsx"))
+            }else if (extension.Equals(".xlsx"))
             {
                 execute(fname, null);
             }
@@ -229,7 +229,7 @@ public class Excel2DBScriptGen
             var fieldNotnull = net.ixnozo.tools.ExcelUtil.GetCellString2(pSheet, COL_NULL + iRow.ToString());
             var fieldDefault = net.ixnozo.tools.ExcelUtil.GetCellString2(pSheet, COL_DEFAULT + iRow.ToString());
 
-            var isNotnull = string.Empty;
+            var vNotnull = string.Empty;
             var vTypeSize = string.Empty;
             var vDefault = string.Empty;
             var vPkey = string.Empty;
@@ -256,7 +256,7 @@ public class Excel2DBScriptGen
             // NULL文字のチェック    主キーの場合もnot null
             if (!string.IsNullOrEmpty(fieldNotnull) | pkeyflg)
             {
-                isNotnull = " NOT NULL";
+                vNotnull = " NOT NULL";
             }
 
             switch(fieldType.ToUpper())
@@ -305,7 +305,7 @@ public class Excel2DBScriptGen
             }
 
             sql.Append("\t");
-            sql.Append(vPkey).Append(vTypeSize).Append(vDefault).Append(isNotnull);
+            sql.Append(vPkey).Append(vTypeSize).Append(vDefault).Append(vNotnull);
             sql.Append(",");
             sql.Append("\n");
 
