@@ -183,7 +183,7 @@ public class Excel2DBScriptGen
     {
         var tblName = pSheet.SheetName;
 
-        var tblKJ = net.ixnozo.tools.ExcelUtil.GetCellString2(pSheet, CELL_TABLE_KJ);
+        var tblKJ = net.ixnozo.tools.ExcelUtil.GetCellString(pSheet, CELL_TABLE_KJ);
         StringBuilder sql = new StringBuilder();
         StringBuilder primarys = new StringBuilder();
         StringBuilder comments = new StringBuilder();
@@ -203,7 +203,7 @@ public class Excel2DBScriptGen
         // table, so a gap in column D cuts off every row below it.
         for (int iRow=START_ROW; iRow<1000; iRow++)
         {
-            if (string.IsNullOrEmpty(net.ixnozo.tools.ExcelUtil.GetCellString2(pSheet, COL_FIELD + iRow.ToString()).Trim()))
+            if (string.IsNullOrEmpty(net.ixnozo.tools.ExcelUtil.GetCellString(pSheet, COL_FIELD + iRow.ToString()).Trim()))
             {
                 // 次のフィールドが存在しないため、
                 break;
@@ -221,13 +221,13 @@ public class Excel2DBScriptGen
         var isPrimary = false;
         for (int iRow = START_ROW; iRow <= lastRow; iRow++)
         {
-            var fieldName = net.ixnozo.tools.ExcelUtil.GetCellString2(pSheet, COL_FIELD + iRow.ToString());
-            var fieldNameJp = net.ixnozo.tools.ExcelUtil.GetCellString2(pSheet, COL_FIELD_KJ + iRow.ToString());
-            var fieldType = net.ixnozo.tools.ExcelUtil.GetCellString2(pSheet, COL_TYPE + iRow.ToString());
-            var fieldSize = net.ixnozo.tools.ExcelUtil.GetCellString2(pSheet, COL_SIZE + iRow.ToString());
-            var fieldKey = net.ixnozo.tools.ExcelUtil.GetCellString2(pSheet, COL_PKEY + iRow.ToString());
-            var fieldNotnull = net.ixnozo.tools.ExcelUtil.GetCellString2(pSheet, COL_NULL + iRow.ToString());
-            var fieldDefault = net.ixnozo.tools.ExcelUtil.GetCellString2(pSheet, COL_DEFAULT + iRow.ToString());
+            var fieldName = net.ixnozo.tools.ExcelUtil.GetCellString(pSheet, COL_FIELD + iRow.ToString());
+            var fieldNameJp = net.ixnozo.tools.ExcelUtil.GetCellString(pSheet, COL_FIELD_KJ + iRow.ToString());
+            var fieldType = net.ixnozo.tools.ExcelUtil.GetCellString(pSheet, COL_TYPE + iRow.ToString());
+            var fieldSize = net.ixnozo.tools.ExcelUtil.GetCellString(pSheet, COL_SIZE + iRow.ToString());
+            var fieldKey = net.ixnozo.tools.ExcelUtil.GetCellString(pSheet, COL_PKEY + iRow.ToString());
+            var fieldNotnull = net.ixnozo.tools.ExcelUtil.GetCellString(pSheet, COL_NULL + iRow.ToString());
+            var fieldDefault = net.ixnozo.tools.ExcelUtil.GetCellString(pSheet, COL_DEFAULT + iRow.ToString());
 
             var vNotnull = string.Empty;
             var vTypeSize = string.Empty;

@@ -36,7 +36,7 @@ namespace net.ixnozo.tools
         /// <param name="pSheet">シート</param>
         /// <param name="pAddress">セルアドレス</param>
         /// <returns>表示文字列、セルが存在しない場合は空文字</returns>
-        public static string GetCellString2(ISheet pSheet, string pAddress)
+        public static string GetCellString(ISheet pSheet, string pAddress)
         {
             var reference = new CellReference(pAddress);
             var cell = pSheet.GetRow(reference.Row)?.GetCell(reference.Col);
