@@ -232,11 +232,8 @@ public class Excel2DBScriptGen
             var vNotnull = string.Empty;
             var vTypeSize = string.Empty;
             var vDefault = string.Empty;
-            var vPkey = string.Empty;
 
             var pkeyflg = false;
-
-            vPkey = fieldName;
 
             // 主キーのチェック
             if (!string.IsNullOrEmpty(fieldKey) && !fieldKey.Equals("-") && !fieldKey.Equals("×"))
@@ -305,7 +302,7 @@ public class Excel2DBScriptGen
             }
 
             sql.Append("\t");
-            sql.Append(vPkey).Append(vTypeSize).Append(vDefault).Append(vNotnull);
+            sql.Append(fieldName).Append(vTypeSize).Append(vDefault).Append(vNotnull);
             sql.Append(",");
             sql.Append("\n");
 
